@@ -422,7 +422,7 @@ namespace GraphicsEngine
 
                 foreach (string n in names) {
                     var item = m_Data.GetItem(n);
-                    if (((item.Flags & GraphicsDataItemFlags.IDField) == GraphicsDataItemFlags.IDField) || ((item.Flags & GraphicsDataItemFlags.AlwaysCompose) == GraphicsDataItemFlags.AlwaysCompose)) {
+                    if (((item.Flags & GraphicsDataFlags.IDField) == GraphicsDataFlags.IDField) || ((item.Flags & GraphicsDataFlags.AlwaysCompose) == GraphicsDataFlags.AlwaysCompose)) {
                         // Skip fields like "address"
                         continue;
                     }
