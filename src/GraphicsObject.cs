@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Xml;
 
 namespace GraphicsEngine
@@ -21,6 +22,7 @@ namespace GraphicsEngine
         protected GraphicsDataImpl m_Data;
         protected GraphicsSurface m_Surface;
         private InvalidatedType m_Invalidated;
+        private Thread m_RenderThread;
 
         protected GraphicsObject(GraphicsCompositionBase c) : base(c)
         {
@@ -112,18 +114,28 @@ namespace GraphicsEngine
         /// </summary>
         public void Invalidate(InvalidatedType t)
         {
-            m_Invalidated = t;
+            if (m_RenderThread != Thread.CurrentThread)
+                m_Invalidated = t;
             (m_Composition as GraphicsCompositionRenderBase)?.Invalidate();
         }
 
         /// <summary>
-        /// Changes made while OnRender runs, such as an auto size, need no second pass.
+        /// What the render itself changes, such as an auto size, is drawn by it; an invalidation
+        /// from another thread meanwhile renders the object again next time.
         /// </summary>
         public void Render(GraphicsContext ctx)
         {
-            CreateSurface();
-            OnRender(ctx);
             m_Invalidated = InvalidatedType.None;
+            m_RenderThread = Thread.CurrentThread;
+            try
+            {
+                CreateSurface();
+                OnRender(ctx);
+            }
+            finally
+            {
+                m_RenderThread = null;
+            }
         }
 
         protected virtual void OnRender(GraphicsContext ctx)

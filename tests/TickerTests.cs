@@ -128,6 +128,28 @@ namespace GraphicsEngine.Tests
             Assert.Equal("Breaking", ((TextObject)t.Template).Text);
             Assert.Equal(GraphicsTickerDirection.Right, t.Direction);
             Assert.Equal(xml, again.ToDocument().ToXML());
+
+            using (TestFactory f = new TestFactory())
+            using (GraphicsInstance i = f.OpenInstance(Support.TempFile(".xml", xml)))
+            {
+                GraphicsMemoryDestination mem = new GraphicsMemoryDestination(f.Device);
+                i.AddDestination(mem);
+                i.Composition.GetClock().Running = true;
+                byte[] shown = Frame(mem);
+                for (int n = 0; n < 50 && shown.All(b => b == 0); n++)
+                    shown = Frame(mem);
+                Assert.Contains(shown, b => b != 0);
+                Assert.NotEqual(shown, Frame(mem));
+            }
+        }
+
+        static byte[] Frame(GraphicsMemoryDestination mem)
+        {
+            GraphicsData d = mem.Lock();
+            byte[] px = new byte[d.Stride * d.Size.Height];
+            System.Runtime.InteropServices.Marshal.Copy(d.Data, px, 0, px.Length);
+            mem.Unlock();
+            return px;
         }
     }
 }
