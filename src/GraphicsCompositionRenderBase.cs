@@ -120,6 +120,9 @@ namespace GraphicsEngine
             GetOwner()?.Invalidate(InvalidatedType.Render);
         }
 
+        /// <summary>
+        /// A target of the composition's size; BGRA is the only pixel format.
+        /// </summary>
         public GraphicsRenderTarget CreateRenderTarget(GraphicsPixelFormat f)
         {
             return new GraphicsRenderTarget(m_Device, Size);

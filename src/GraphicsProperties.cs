@@ -305,6 +305,7 @@ namespace GraphicsEngine
         /// Reads what ToXML wrote. Attributes and children that name no property are left for the
         /// caller, as a composition's objects are. Plain values take the type of the value they
         /// replace; property sets are made anew from their element names, and lists are refilled.
+        /// The reader needs nothing from context and state.
         /// </summary>
         public void FromXML(XmlNode node, object context, object state)
         {

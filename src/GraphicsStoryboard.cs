@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace GraphicsEngine
 {
@@ -54,7 +55,7 @@ namespace GraphicsEngine
         public GraphicsAnimationBuilder[] GetAnimationBuildersForObject(string objectName)
         {
             GraphicsPropertiesList l = Animations;
-            System.Collections.Generic.List<GraphicsAnimationBuilder> res = new System.Collections.Generic.List<GraphicsAnimationBuilder>();
+            List<GraphicsAnimationBuilder> res = new List<GraphicsAnimationBuilder>();
             for (int i = 0; i < l.Count; i++)
             {
                 GraphicsAnimationBuilder b = (GraphicsAnimationBuilder)l[i];

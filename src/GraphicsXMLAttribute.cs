@@ -12,7 +12,7 @@ namespace GraphicsEngine
     {
         private string m_TypeName;
         private bool m_EditorVisible;
-        private static Dictionary<string, Type> m_Types;
+        private static readonly Lazy<Dictionary<string, Type>> m_Types = new Lazy<Dictionary<string, Type>>(FindTypes);
 
         public string TypeName { get { return m_TypeName; } }
         public bool EditorVisible { get { return m_EditorVisible; } }
@@ -29,22 +29,21 @@ namespace GraphicsEngine
         /// </summary>
         public static Type FindType(string typeName)
         {
-            lock (typeof(GraphicsXMLAttribute))
-            {
-                if (m_Types == null)
-                {
-                    m_Types = new Dictionary<string, Type>();
-                    foreach (Type t in typeof(GraphicsXMLAttribute).Assembly.GetTypes())
-                    {
-                        GraphicsXMLAttribute a = GetAttribute(t);
-                        bool creatable = t.GetConstructor(new Type[] { typeof(GraphicsCompositionBase) }) != null || t.GetConstructor(Type.EmptyTypes) != null;
-                        if (a != null && !t.IsAbstract && creatable && !m_Types.ContainsKey(a.TypeName))
-                            m_Types.Add(a.TypeName, t);
-                    }
-                }
-            }
             Type res;
-            return m_Types.TryGetValue(typeName, out res) ? res : null;
+            return m_Types.Value.TryGetValue(typeName, out res) ? res : null;
+        }
+
+        private static Dictionary<string, Type> FindTypes()
+        {
+            Dictionary<string, Type> types = new Dictionary<string, Type>();
+            foreach (Type t in typeof(GraphicsXMLAttribute).Assembly.GetTypes())
+            {
+                GraphicsXMLAttribute a = GetAttribute(t);
+                bool creatable = t.GetConstructor(new Type[] { typeof(GraphicsCompositionBase) }) != null || t.GetConstructor(Type.EmptyTypes) != null;
+                if (a != null && !t.IsAbstract && creatable)
+                    types[a.TypeName] = t;
+            }
+            return types;
         }
 
         public static GraphicsXMLAttribute GetAttribute(Type t)
