@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using GraphicsEngine.Stubs;
 using Xunit;
@@ -74,10 +73,8 @@ namespace GraphicsEngine.Tests
             GraphicsMemoryDestination mem = new GraphicsMemoryDestination(m_Factory.Device);
             m_Instance.AddDestination(mem);
             m_Instance.Invalidate();
-            GraphicsData d = mem.Lock();
-            byte[] px = new byte[d.Stride * d.Size.Height];
-            Marshal.Copy(d.Data, px, 0, px.Length);
-            mem.Unlock();
+            GraphicsData d;
+            byte[] px = Support.Frame(mem, out d);
 
             Func<int, int, Color> at = (x, y) => Color.FromArgb(px[y * d.Stride + x * 4 + 3], px[y * d.Stride + x * 4 + 2], px[y * d.Stride + x * 4 + 1], px[y * d.Stride + x * 4]);
             Assert.Equal(new GraphicsSize(320, 180), d.Size);

@@ -53,6 +53,19 @@ namespace GraphicsEngine.Tests
             return f;
         }
 
+        /// <summary>
+        /// The pixels of the next frame a memory destination holds, as locked; d keeps its size
+        /// and stride.
+        /// </summary>
+        public static byte[] Frame(GraphicsMemoryDestination mem, out GraphicsData d)
+        {
+            d = mem.Lock();
+            byte[] px = new byte[d.Stride * d.Size.Height];
+            System.Runtime.InteropServices.Marshal.Copy(d.Data, px, 0, px.Length);
+            mem.Unlock();
+            return px;
+        }
+
         public static Bitmap Png(byte[] data)
         {
             return new Bitmap(new MemoryStream(data));

@@ -145,11 +145,8 @@ namespace GraphicsEngine.Tests
 
         static byte[] Frame(GraphicsMemoryDestination mem)
         {
-            GraphicsData d = mem.Lock();
-            byte[] px = new byte[d.Stride * d.Size.Height];
-            System.Runtime.InteropServices.Marshal.Copy(d.Data, px, 0, px.Length);
-            mem.Unlock();
-            return px;
+            GraphicsData d;
+            return Support.Frame(mem, out d);
         }
     }
 }
