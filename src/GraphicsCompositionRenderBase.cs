@@ -130,7 +130,7 @@ namespace GraphicsEngine
 
         /// <summary>
         /// Runs the tasks queued before this pass (a task that queues itself again runs at the next
-        /// one), then renders each visible invalidated object.
+        /// one), then renders each visible invalidated object, whose new surface needs composing.
         /// </summary>
         public virtual void RenderObjects()
         {
@@ -148,12 +148,20 @@ namespace GraphicsEngine
             foreach (GraphicsObject o in m_Objects)
             {
                 if (o.Visible && o.Invalidated != InvalidatedType.None)
+                {
                     o.Render(m_Context);
+                    m_Invalidated = InvalidatedType.Render;
+                }
             }
         }
 
+        /// <summary>
+        /// An invalidation from another thread while the objects are composed composes them again
+        /// next time.
+        /// </summary>
         public void BeginCompose(GraphicsRenderTarget rt)
         {
+            m_Invalidated = InvalidatedType.None;
             m_ComposeTarget = rt;
             m_Context.Clear(rt.Surface, ColorF.Transparent);
             m_Context.BeginRender(rt.Surface);
@@ -184,7 +192,6 @@ namespace GraphicsEngine
         {
             m_Context.EndRender();
             m_ComposeTarget = null;
-            m_Invalidated = InvalidatedType.None;
         }
 
         /// <summary>

@@ -148,10 +148,7 @@ namespace GraphicsEngine.Tests
 
         static byte[] Pixels(GraphicsSurface s)
         {
-            byte[] px = new byte[s.Stride * s.Size.Height];
-            System.Runtime.InteropServices.Marshal.Copy(s.Lock(), px, 0, px.Length);
-            s.Unlock();
-            return px.Where((b, i) => i % 4 == 1).ToArray();
+            return Support.Pixels(s).Where((b, i) => i % 4 == 1).ToArray();
         }
 
         static bool Dark(GraphicsSurface s, int x, int y)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using GraphicsEngine.Stubs;
 using Xunit;
 
@@ -124,6 +125,26 @@ namespace GraphicsEngine.Tests
             Assert.Equal(InvalidatedType.Render, c.Objects[0].Invalidated);
             ((TriangleObject)tri).Fill.Color = ColorF.White;
             Assert.Equal(InvalidatedType.Render, tri.Invalidated);
+        }
+
+        [Fact]
+        public void AnObjectChangedFromAnotherThreadWhileItsLayerComposesIsInTheNextFrame()
+        {
+            GraphicsComposition c = Support.Load(m_Device, DOCUMENT);
+            c.RenderObjects();
+            GraphicsCompositionLayer layer = ((LayerObject)c.Objects[0]).Composition;
+            TriangleObject tri = (TriangleObject)c.GetAllObjects()[1];
+            using (GraphicsRenderTarget rt = layer.CreateRenderTarget(GraphicsPixelFormat.BGRA))
+            {
+                layer.BeginCompose(rt);
+                Task.Run(() => tri.Fill.Color = new ColorF(0, 0, 1, 1)).Wait();
+                layer.ComposeObjects();
+                layer.EndCompose();
+            }
+
+            c.RenderObjects();
+            GraphicsSurface s = c.Objects[0].Surface;
+            Assert.Equal(new byte[] { 255, 0, 0, 255 }, Support.Pixels(s).Skip(190 * s.Stride + 200 * 4).Take(4));
         }
     }
 }

@@ -66,6 +66,17 @@ namespace GraphicsEngine.Tests
             return px;
         }
 
+        /// <summary>
+        /// A surface's pixels, BGRA, Stride bytes a row.
+        /// </summary>
+        public static byte[] Pixels(GraphicsSurface s)
+        {
+            byte[] px = new byte[s.Stride * s.Size.Height];
+            System.Runtime.InteropServices.Marshal.Copy(s.Lock(), px, 0, px.Length);
+            s.Unlock();
+            return px;
+        }
+
         public static Bitmap Png(byte[] data)
         {
             return new Bitmap(new MemoryStream(data));
