@@ -11,6 +11,7 @@ namespace GraphicsEngine
         public const string SOURCE_FIELD = "Source";
 
         private GraphicsDataBitmap m_DataBitmap;
+        private string m_Source;
 
         public ImageObject(GraphicsCompositionBase c) : base(c)
         {
@@ -28,10 +29,18 @@ namespace GraphicsEngine
             m_DataBitmap.ProcessPending(items);
         }
 
+        /// <summary>
+        /// The data item follows the bitmap's source when that changes, not when its picture
+        /// finishes loading, which would undo a new value still loading for the item.
+        /// </summary>
         protected override void OnPropertyChanged(GraphicsPropertyEventArgs e)
         {
-            if (e.Property.Name == BITMAP_PROPERTY)
+            string source = (e.Property.StaticValue as GraphicsBitmapSource)?.Source;
+            if (e.Property.Name == BITMAP_PROPERTY && source != m_Source)
+            {
+                m_Source = source;
                 m_DataBitmap.Update();
+            }
             base.OnPropertyChanged(e);
         }
 

@@ -101,6 +101,30 @@ namespace GraphicsEngine.Tests
         }
 
         [Fact]
+        public void AnImageFieldSetWhileTheDocumentsPictureLoadsIsAppliedWithTheText()
+        {
+            string lime = new Uri(Support.SavePng(Dir, "lime.png", Color.Lime)).AbsoluteUri;
+            // The cache's thread waits here, so the document's own picture finishes loading after
+            // the update.
+            ManualResetEvent gate = new ManualResetEvent(false);
+            m_Device.BitmapCache.RequestResource(new Uri(Path.Combine(Dir, "gate.png")).AbsoluteUri, (s, r) => gate.WaitOne());
+            Support.Frames(m_Comp, 1);
+            IGraphicsData d = m_Comp.GetData();
+            d.BeginUpdate();
+            d.GetItem("Logo.Source").Value = lime;
+            d.GetItem("Title.Text").Value = "World";
+            d.EndUpdate();
+            gate.Set();
+            for (int i = 0; i < 100 && Title.Text != "World"; i++)
+            {
+                Support.Frames(m_Comp, 1);
+                Thread.Sleep(20);
+            }
+            Assert.Equal("World", Title.Text);
+            Assert.Equal(lime, ((GraphicsBitmapSource)((ImageObject)m_Comp.GetAllObjects().First(o => o.Name == "Logo")).Bitmap).Source);
+        }
+
+        [Fact]
         public void EventItemsHaveAnInAndOutPairPerFieldButIDFields()
         {
             string[] items = m_Comp.GetEventItems().Select(e => e.ToString()).ToArray();
