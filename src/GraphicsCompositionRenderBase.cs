@@ -169,14 +169,26 @@ namespace GraphicsEngine
 
         /// <summary>
         /// Draws the object's surface at its place, moved and scaled by the target's pan and zoom.
+        /// An object whose mask names an object shows only where that object's surface, at its own
+        /// place, is covered.
         /// </summary>
         public void ComposeObject(GraphicsObject o)
         {
             GraphicsSurface s = o.Surface;
             if (s == null)
                 return;
+            o.Mask.InitializeMask();
+            GraphicsObject m = o.Mask.ReferencedObject;
+            if (m == null || m.Surface == null)
+                m_Context.DrawSurface(s, Place(o));
+            else
+                m_Context.DrawSurface(s, Place(o), m.Surface, Place(m));
+        }
+
+        private GraphicsRectangleF Place(GraphicsObject o)
+        {
             GraphicsVector pz = m_ComposeTarget.PanZoom;
-            m_Context.DrawSurface(s, new GraphicsRectangleF(o.X * pz.Z + pz.X, o.Y * pz.Z + pz.Y, o.Width * pz.Z, o.Height * pz.Z));
+            return new GraphicsRectangleF(o.X * pz.Z + pz.X, o.Y * pz.Z + pz.Y, o.Width * pz.Z, o.Height * pz.Z);
         }
 
         public void ComposeObjects()

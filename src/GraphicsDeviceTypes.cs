@@ -18,6 +18,12 @@ namespace GraphicsEngine
         /// Draws the whole of src, scaled into dest, over what is already there.
         /// </summary>
         public abstract void DrawSurface(GraphicsSurface src, GraphicsRectangleF dest);
+
+        /// <summary>
+        /// As DrawSurface, with src's alpha scaled by that of mask drawn scaled into maskDest;
+        /// nothing of src shows outside maskDest.
+        /// </summary>
+        public abstract void DrawSurface(GraphicsSurface src, GraphicsRectangleF dest, GraphicsSurface mask, GraphicsRectangleF maskDest);
         public abstract void DrawBitmap(GraphicsBitmapResource b, GraphicsRectangleF dest);
     }
 

@@ -85,6 +85,11 @@ namespace GraphicsEngine
         }
 
         /// <summary>
+        /// The object that RefreshObject found.
+        /// </summary>
+        public GraphicsObject ReferencedObject { get { return m_Object; } }
+
+        /// <summary>
         /// Finds the object of that name among all the objects of the top composition; null when
         /// the name is empty or names nothing.
         /// </summary>

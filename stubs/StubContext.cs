@@ -94,6 +94,23 @@ namespace GraphicsEngine.Stubs
             StubDrawing.DrawScaled(Target, ((StubSurface)src).Bitmap, dest);
         }
 
+        /// <summary>
+        /// Both surfaces are drawn scaled onto clear bitmaps covering dest, whose alphas are then
+        /// multiplied.
+        /// </summary>
+        public override void DrawSurface(GraphicsSurface src, GraphicsRectangleF dest, GraphicsSurface mask, GraphicsRectangleF maskDest)
+        {
+            Rectangle r = Rectangle.FromLTRB((int)Math.Floor(dest.Left), (int)Math.Floor(dest.Top), (int)Math.Ceiling(dest.Right), (int)Math.Ceiling(dest.Bottom));
+            if (r.Width <= 0 || r.Height <= 0)
+                return;
+            using (Bitmap s = StubDrawing.Place(((StubSurface)src).Bitmap, dest, r))
+            using (Bitmap m = StubDrawing.Place(((StubSurface)mask).Bitmap, maskDest, r))
+            {
+                StubDrawing.MultiplyAlpha(s, m);
+                StubDrawing.DrawScaled(Target, s, new GraphicsRectangleF(r.X, r.Y, r.Width, r.Height));
+            }
+        }
+
         public override void DrawBitmap(GraphicsBitmapResource b, GraphicsRectangleF dest)
         {
             Bitmap bmp = ((StubBitmap)b).Bitmap;
@@ -139,6 +156,51 @@ namespace GraphicsEngine.Stubs
             // the edge pixels repeated one pixel around avoids that.
             using (Bitmap padded = Pad(src))
                 g.DrawImage(padded, d, new RectangleF(1, 1, src.Width, src.Height), GraphicsUnit.Pixel);
+        }
+
+        /// <summary>
+        /// A clear bitmap covering r, with src drawn scaled into dest on it.
+        /// </summary>
+        public static Bitmap Place(Bitmap src, GraphicsRectangleF dest, Rectangle r)
+        {
+            Bitmap b = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppArgb);
+            using (Graphics g = Graphics.FromImage(b))
+                DrawScaled(g, src, new GraphicsRectangleF(dest.X - r.X, dest.Y - r.Y, dest.Width, dest.Height));
+            return b;
+        }
+
+        /// <summary>
+        /// Scales the alpha of each pixel of b by that of the same pixel of mask, of b's size.
+        /// </summary>
+        public static void MultiplyAlpha(Bitmap b, Bitmap mask)
+        {
+            Rectangle r = new Rectangle(0, 0, b.Width, b.Height);
+            BitmapData d = b.LockBits(r, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+            try
+            {
+                BitmapData m = mask.LockBits(r, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                try
+                {
+                    int[] px = new int[r.Width];
+                    int[] mx = new int[r.Width];
+                    for (int y = 0; y < r.Height; y++)
+                    {
+                        Marshal.Copy(d.Scan0 + y * d.Stride, px, 0, r.Width);
+                        Marshal.Copy(m.Scan0 + y * m.Stride, mx, 0, r.Width);
+                        for (int x = 0; x < r.Width; x++)
+                            px[x] = (px[x] & 0xFFFFFF) | ((px[x] >> 24 & 0xFF) * (mx[x] >> 24 & 0xFF) / 255) << 24;
+                        Marshal.Copy(px, 0, d.Scan0 + y * d.Stride, r.Width);
+                    }
+                }
+                finally
+                {
+                    mask.UnlockBits(m);
+                }
+            }
+            finally
+            {
+                b.UnlockBits(d);
+            }
         }
 
         private static Bitmap Pad(Bitmap src)

@@ -122,6 +122,27 @@ namespace GraphicsEngine.Tests
         }
 
         [Fact]
+        public void AMaskedObjectShowsOnlyWhereItsMaskObjectIsCovered()
+        {
+            const string masked =
+                "<Composition Width=\"400\" Height=\"200\">" +
+                "<Layer Name=\"Front\" Dimensions=\"400,200,0\"><Composition><Composition Width=\"400\" Height=\"200\">" +
+                "<Triangle Name=\"Box\" Location=\"300,120,0\" Dimensions=\"60,60,0\"><Fill><Brush Color=\"0,1,0,1\" /></Fill></Triangle>" +
+                "<Triangle Name=\"Masked\" Location=\"280,10,0\" Dimensions=\"100,160,0\"><Fill><Brush Color=\"0,1,1,1\" /></Fill><Mask><Mask Object=\"Box\" /></Mask></Triangle>" +
+                "<Triangle Name=\"Free\" Location=\"20,20,0\" Dimensions=\"40,40,0\"><Fill><Brush Color=\"0,0,1,1\" /></Fill><Mask><Mask Object=\"Nobody\" /></Mask></Triangle>" +
+                "</Composition></Composition></Layer></Composition>";
+            using (GraphicsInstance i = m_Factory.OpenInstance(Support.TempFile(".xml", masked)))
+            using (Bitmap b = Support.Png(i.CreateThumbnail(new GraphicsSize(400, 200), false)))
+            {
+                Assert.Equal(Color.FromArgb(255, 0, 255, 255), b.GetPixel(330, 160));
+                Assert.Equal(0, b.GetPixel(330, 60).A);
+                Assert.Equal(0, b.GetPixel(302, 122).A);
+                Assert.Equal(Color.FromArgb(255, 0, 255, 0), b.GetPixel(330, 175));
+                Assert.Equal(Color.FromArgb(255, 0, 0, 255), b.GetPixel(40, 50));
+            }
+        }
+
+        [Fact]
         public void AWindowGetsFramesAndItsSizeChangeIsNoticed()
         {
             StubWindow w = new StubWindow { Size = new GraphicsSize(160, 90) };
