@@ -144,9 +144,9 @@ namespace GraphicsEngine
                         r.Resources.Length > 0 &&
                         r.Resources[0].SourceData != null)
                     {
-                        // GetTempFileName creates an empty file. The name with the original file
-                        // name appended is a separate file, so the extension follows the source.
-                        string szFilename = System.IO.Path.GetTempFileName() + "." + System.IO.Path.GetFileName(source);
+                        // A new name in the temp folder, ending in the original file name so the
+                        // extension follows the source.
+                        string szFilename = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + "." + System.IO.Path.GetFileName(source));
                         System.IO.File.WriteAllBytes(szFilename, r.Resources[0].SourceData);
                         return szFilename;
                     }
@@ -206,11 +206,12 @@ namespace GraphicsEngine
                         {
                             lock (m_Cache)
                             {
-                                // A cache hit shares the existing item, and the AddRef in the
-                                // finally block counts this requester as well.
+                                // A cache hit shares the existing item and counts this requester
+                                // under the lock, so a release on another thread cannot dispose it.
                                 if (m_Cache.ContainsKey(r.Source))
                                 {
                                     bii = m_Cache[r.Source];
+                                    bii.AddRef();
                                     GraphicsLogging.WriteInfo(r.Source, "BitmapCache.Existing");
                                 }
                             }
@@ -324,19 +325,27 @@ namespace GraphicsEngine
                                 {
                                     lock (m_Cache)
                                     {
-                                        // A document may have added the same source while this
-                                        // load ran. The existing entry is then kept, and the newly
-                                        // built item is counted and handed out without being
-                                        // cached.
+                                        // Each successful callback holds one reference, which the
+                                        // element gives back through
+                                        // ReturnResources(GraphicsBitmapResource[]).
                                         if (!m_Cache.ContainsKey(r.Source))
+                                        {
                                             m_Cache.Add(r.Source, bii);
+                                            bii.AddRef();
+                                        }
+                                        else if (m_Cache[r.Source] != bii)
+                                        {
+                                            // A document added the same source while this load
+                                            // ran: its entry is handed out and the new frames are
+                                            // disposed.
+                                            foreach (GraphicsBitmapResource res in bii.Resources)
+                                                res.Dispose();
+                                            bii = m_Cache[r.Source];
+                                            bii.AddRef();
+                                        }
                                     }
 
                                     GraphicsLogging.WriteInfo(r.Source, "BitmapCache.Success");
-                                    // Each successful callback holds one reference, which the
-                                    // element gives back through
-                                    // ReturnResources(GraphicsBitmapResource[]).
-                                    bii.AddRef();
                                     // The callback runs on the cache thread with no lock held.
                                     r.Callback.Invoke(r.Source, bii.Resources);
                                     GraphicsLogging.WriteInfo(r.Source, "BitmapCache.Callback");

@@ -90,6 +90,45 @@ namespace GraphicsEngine.Tests
             Assert.True(r.IsDisposed);
         }
 
+        class OnLog : IGraphicsLogWriter
+        {
+            public Action<string> Do;
+            public void Write(GraphicsLoggingSeverity s, string message)
+            {
+                Do(message);
+            }
+        }
+
+        GraphicsBitmapResource[] Request(string url)
+        {
+            GraphicsBitmapResource[] got = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            m_Device.BitmapCache.RequestResource(url, (s, r) => { got = r; done.Set(); });
+            Assert.True(done.WaitOne(5000));
+            return got;
+        }
+
+        [Fact]
+        public void ACacheHitWhileTheLastReferenceIsReturnedKeepsTheFrames()
+        {
+            string url = new Uri(Support.SavePng(m_Dir, "hit.png", Color.Red)).AbsoluteUri;
+            GraphicsBitmapResource[] first = Request(url);
+            GraphicsBitmapResource[] second;
+            // The first holder returns its frames just as the cache finds them for a second request.
+            GraphicsLogging.Writer = new OnLog { Do = m => { if (m == "BitmapCache.Existing: " + url) m_Device.BitmapCache.ReturnResources(first); } };
+            try
+            {
+                second = Request(url);
+            }
+            finally
+            {
+                GraphicsLogging.Writer = null;
+            }
+            Assert.Same(first, second);
+            Assert.False(second[0].IsDisposed);
+            Assert.Same(second, m_Device.BitmapCache.GetResources(url));
+        }
+
         [Fact]
         public void APackageKeepsItsPicturesAndThumbnail()
         {
