@@ -209,12 +209,12 @@ namespace GraphicsEngine
                         if (m_Composition.GetClock().Running)
                         {
                             // If a timeline is already running, no new storyboard starts; an
-                            // in-transition already under way must not be waited on through
-                            // InTimeline, which is unset here.
+                            // in-transition already under way is waited on.
                             if (m_Composition.TimelineState == GraphicsTimelineState.Running)
                             {
                                 if (m_Composition.TimelineType == GraphicsEventType.DataChangeIn)
                                 {
+                                    m_PendingUpdate2.InTimeline = m_Composition.Timeline;
                                     m_PendingUpdate2.State = PendingUpdateState.InTransitionWait;
                                 }
                                 else
@@ -232,13 +232,6 @@ namespace GraphicsEngine
                                 else
                                 {
                                     m_PendingUpdate2.State = PendingUpdateState.OutTransition;
-                                }
-
-                                // The out storyboard starts at the same moment as the in
-                                // storyboard, while the values are still old.
-                                if (m_Composition.HasAnimations(GraphicsEventType.DataChangeOut, m_PendingUpdate2.Fields))
-                                {
-                                    m_PendingUpdate2.OutTimeline = m_Composition.BeginStoryboard(GraphicsEventType.DataChangeOut, m_PendingUpdate2.Fields);
                                 }
                             }
                         }
@@ -272,6 +265,14 @@ namespace GraphicsEngine
                         foreach (IGraphicsData data in m_PendingUpdate2.Data)
                         {
                             data.EndUpdate();
+                        }
+
+                        // The out storyboard starts once the values are applied, while the clock
+                        // runs and no other timeline is running.
+                        if (m_Composition.GetClock().Running && m_Composition.TimelineState != GraphicsTimelineState.Running &&
+                            m_Composition.HasAnimations(GraphicsEventType.DataChangeOut, m_PendingUpdate2.Fields))
+                        {
+                            m_PendingUpdate2.OutTimeline = m_Composition.BeginStoryboard(GraphicsEventType.DataChangeOut, m_PendingUpdate2.Fields);
                         }
 
                         if (m_PendingUpdate2.OutTimeline != null)

@@ -81,7 +81,26 @@ namespace GraphicsEngine.Tests
             Assert.Equal("Hello", Title.Text);
             Assert.Equal(GraphicsEventType.DataChangeIn, m_Comp.TimelineType);
             Assert.True(Title.Y > 0);
-            Support.Frames(m_Comp, 8);
+            for (int i = 0; i < 8; i++)
+            {
+                Support.Frames(m_Comp, 1);
+                if (m_Comp.TimelineType == GraphicsEventType.DataChangeOut)
+                    Assert.Equal("World", Title.Text);
+            }
+            Assert.Equal("World", Title.Text);
+            Assert.Equal(GraphicsEventType.DataChangeOut, m_Comp.TimelineType);
+        }
+
+        [Fact]
+        public void AnUpdateMadeWhileADataChangeInRunsWaitsForIt()
+        {
+            m_Comp.GetClock().Running = true;
+            m_Comp.BeginStoryboard(GraphicsEventType.DataChangeIn);
+            Support.Frames(m_Comp, 2);
+            Set("Title.Text", "World");
+            Support.Frames(m_Comp, 2);
+            Assert.Equal("Hello", Title.Text);
+            Support.Frames(m_Comp, 6);
             Assert.Equal("World", Title.Text);
         }
 
