@@ -49,9 +49,9 @@ namespace GraphicsEngine
 
             public void Wait()
             {
-                // Waits at most 15000 ms; after a timeout the caller returns with no error even
-                // though the callback may still run later.
-                m_Complete.WaitOne(15000);
+                // Waits until the callback has finished, then releases the wait handle.
+                m_Complete.WaitOne();
+                m_Complete.Close();
                 if (m_Exception != null)
                 {
                     throw m_Exception;

@@ -113,26 +113,26 @@ namespace GraphicsEngine
             // Then points above or below are moved onto the y edge, so y ends in 0..1.
             if (y0 < 0)
             {
-                float x2 = (float)(x0 - (Math.Cos(r) * y0));
+                float x2 = (float)(x0 - (y0 / Math.Tan(r)));
                 y0 = 0;
                 x0 = x2;
             }
             if (y0 > 1)
             {
-                float x2 = (float)(x0 + (Math.Cos(r) * (1 - y0)));
+                float x2 = (float)(x0 + ((1 - y0) / Math.Tan(r)));
                 y0 = 1;
                 x0 = x2;
             }
 
             if (y1 < 0)
             {
-                float x2 = (float)(x1 - (Math.Cos(r) * y1));
+                float x2 = (float)(x1 - (y1 / Math.Tan(r)));
                 y1 = 0;
                 x1 = x2;
             }
             if (y1 > 1)
             {
-                float x2 = (float)(x1 + (Math.Cos(r) * (1 - y1)));
+                float x2 = (float)(x1 + ((1 - y1) / Math.Tan(r)));
                 y1 = 1;
                 x1 = x2;
             }

@@ -14,6 +14,7 @@ namespace GraphicsEngine.Tests
         [Theory]
         [InlineData(0)]
         [InlineData(45)]
+        [InlineData(60)]
         [InlineData(90)]
         [InlineData(135)]
         public void GradientAngleSurvivesPointsAndBack(float angle)
@@ -116,6 +117,17 @@ namespace GraphicsEngine.Tests
             Assert.NotEqual(caller, thread);
             Assert.Equal(ApartmentState.MTA, state);
             Assert.Throws<InvalidOperationException>(() => GraphicsDispatcher.Current.Invoke(_ => { throw new InvalidOperationException(); }));
+        }
+
+        [Fact]
+        public void InvokeWaitsForACallbackLongerThanFifteenSeconds()
+        {
+            using (GraphicsDispatcher d = new GraphicsDispatcher())
+            {
+                bool done = false;
+                d.Invoke(_ => { Thread.Sleep(15500); done = true; });
+                Assert.True(done);
+            }
         }
 
         [Fact]
