@@ -110,8 +110,7 @@ namespace GraphicsEngine
         }
         
         /// <summary>
-        /// Returns default GraphicsData when no frame is available, so callers must check it before
-        /// use. Each Lock must be paired with Unlock.
+        /// Blocks until a frame is available, like GetSurface. Each Lock must be paired with Unlock.
         /// </summary>
         public GraphicsData Lock()
         {
@@ -148,7 +147,9 @@ namespace GraphicsEngine
             if (m_CurrentSurface != null)
                 throw new GraphicsException("Already locked");
 
-            if (m_ReadQueue.Count == 0)
+            // The event may still be set from frames already taken, so it is waited on again
+            // until a frame is queued.
+            while (m_ReadQueue.Count == 0)
                 m_ReadyEvent.WaitOne();
 
             lock (m_ReadQueue)

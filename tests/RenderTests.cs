@@ -82,6 +82,20 @@ namespace GraphicsEngine.Tests
             Assert.Equal(0, at(50, 50).A);
             Assert.Equal(0, at(105, 45).A);
             Assert.Equal(0, at(250, 130).A);
+
+            // Frames taken without waiting leave the signal set; a later Lock still waits for one.
+            GraphicsMemoryDestination own = new GraphicsMemoryDestination(m_Factory.Device);
+            using (GraphicsRenderTarget rt = new GraphicsRenderTarget(m_Factory.Device, new GraphicsSize(8, 8)))
+            {
+                own.FrameRendered(rt);
+                own.FrameRendered(rt);
+                Support.Frame(own, out d);
+                Support.Frame(own, out d);
+                System.Threading.Tasks.Task<GraphicsData> next = System.Threading.Tasks.Task.Run(() => own.Lock());
+                Assert.False(next.Wait(200));
+                own.FrameRendered(rt);
+                Assert.NotEqual(IntPtr.Zero, next.Result.Data);
+            }
         }
 
         [Fact]

@@ -55,14 +55,11 @@ namespace GraphicsEngine.Tests
 
         /// <summary>
         /// The pixels of the next frame a memory destination holds, as locked; d keeps its size
-        /// and stride. Lock gives no frame when the signal of one already taken is still set, and
-        /// is then asked again.
+        /// and stride.
         /// </summary>
         public static byte[] Frame(GraphicsMemoryDestination mem, out GraphicsData d)
         {
-            do
-                d = mem.Lock();
-            while (d.Data == System.IntPtr.Zero);
+            d = mem.Lock();
             byte[] px = new byte[d.Stride * d.Size.Height];
             System.Runtime.InteropServices.Marshal.Copy(d.Data, px, 0, px.Length);
             mem.Unlock();
