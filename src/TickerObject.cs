@@ -623,7 +623,7 @@ namespace GraphicsEngine
                             }
                             else if (o.Y < screenLength)
                             {
-                                tmp = o.Y;
+                                tmp = Math.Min(o.Height, screenLength - o.Y);
                             }
                             break;
                         case GraphicsTickerDirection.Right:
@@ -633,7 +633,7 @@ namespace GraphicsEngine
                             }
                             else if (o.X < screenLength)
                             {
-                                tmp = o.X;
+                                tmp = Math.Min(o.Width, screenLength - o.X);
                             }
                             break;
                         default:

@@ -71,6 +71,23 @@ namespace GraphicsEngine.Tests
         }
 
         [Fact]
+        public void ABottomTickerMirrorsATopTicker()
+        {
+            string text = string.Join("\r\n", Enumerable.Range(1, 12));
+            GraphicsCompositionLayer layer = ((LayerObject)m_Comp.Objects[0]).Composition;
+            TickerObject down = new TickerObject(layer) { Name = "Down", Dimensions = new GraphicsVector(200, 120, 0), Speed = 10, FontSize = 20, Direction = GraphicsTickerDirection.Bottom };
+            layer.Add(down, false);
+            down.Text = text;
+            m_Ticker.Direction = GraphicsTickerDirection.Top;
+            m_Ticker.Text = text;
+            for (int i = 0; i < 30; i++)
+            {
+                Support.Frames(m_Comp, 1);
+                Assert.Equal(m_Ticker.Composition.Objects.Select(o => 120 - o.Y - o.Height), down.Composition.Objects.Select(o => o.Y));
+            }
+        }
+
+        [Fact]
         public void ALongHorizontalTextIsSplitAtSpaces()
         {
             m_Ticker.Dimensions = new GraphicsVector(4000, 40, 0);
