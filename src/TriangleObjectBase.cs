@@ -40,6 +40,9 @@ namespace GraphicsEngine
             t.StrokeStyle = StrokeStyle;
 
             GraphicsRectangleF r = new GraphicsRectangleF(0, 0, RenderWidth, RenderHeight);
+            // Inset by the stroke's reach, so the whole stroke stays on the surface.
+            GraphicsRectangleF p = CalculatePadding(r, StrokeThickness);
+            r = new GraphicsRectangleF(p.X, p.Y, r.Width - p.Width, r.Height - p.Height);
 
             // Shapes with zero or negative size are not drawn, which also keeps the render surface
             // from being touched.

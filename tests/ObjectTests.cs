@@ -128,6 +128,17 @@ namespace GraphicsEngine.Tests
         }
 
         [Fact]
+        public void AStrokedTriangleKeepsItsWholeStrokeOnItsSurface()
+        {
+            GraphicsComposition c = Support.Load(m_Device, DOCUMENT);
+            TriangleObject tri = (TriangleObject)c.GetAllObjects()[1];
+            tri.StrokeThickness = 10;
+            c.RenderObjects();
+            GraphicsSurface s = tri.Surface;
+            Assert.Equal(new byte[] { 0, 0, 0, 255 }, Support.Pixels(s).Skip(92 * s.Stride + 100 * 4).Take(4));
+        }
+
+        [Fact]
         public void AnObjectChangedFromAnotherThreadWhileItsLayerComposesIsInTheNextFrame()
         {
             GraphicsComposition c = Support.Load(m_Device, DOCUMENT);
