@@ -98,8 +98,7 @@ namespace GraphicsEngine
                   // The bitmap has already read the stream, so it is rewound to keep a copy of the
                   // raw bytes for saving later.
                   strm.Position = 0;
-                  byte[] data = new byte[strm.Length];
-                  strm.Read(data, 0, data.Length);
+                  byte[] data = new BinaryReader(strm).ReadBytes((int)strm.Length);
                   bmp.SourceData = data;
                   resource.Add(bmp);
                 }
@@ -149,9 +148,7 @@ namespace GraphicsEngine
       {
         using (System.IO.Stream strm = ReadStream(z, url))
         {
-          byte[] data = new byte[strm.Length];
-          strm.Read(data, 0, data.Length);
-          return data;
+          return new BinaryReader(strm).ReadBytes((int)strm.Length);
         }
       }
       return null;
@@ -161,9 +158,8 @@ namespace GraphicsEngine
     {
       using (System.IO.Stream strm = z.GetPart(new Uri(url, UriKind.Relative)).GetStream())
       {
-        // Assumes one Read fills the buffer; the part is decoded as UTF-8.
-        byte[] data = new byte[strm.Length];
-        strm.Read(data, 0, data.Length);
+        // ReadBytes reads until the whole part is in; the part is decoded as UTF-8.
+        byte[] data = new BinaryReader(strm).ReadBytes((int)strm.Length);
         return System.Text.Encoding.UTF8.GetString(data);
       }
     }
