@@ -39,7 +39,8 @@ namespace GraphicsEngine
         }
         protected virtual void Dispose(bool disposing)
         {
-            if (!disposedValue)
+            // The finalizer passes false: the objects this one holds may already be finalized.
+            if (!disposedValue && disposing)
             {
                 DisposeInternal();
             }

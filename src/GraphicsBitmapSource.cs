@@ -47,9 +47,10 @@ namespace GraphicsEngine
         {
             get 
             {
-                if (m_Frames != null &&
-                    m_Frames.Length > 0)
-                    return m_Frames[0].Size; 
+                GraphicsBitmapResource[] frames = m_Frames;
+                if (frames != null &&
+                    frames.Length > 0)
+                    return frames[0].Size; 
                 else
                     return GraphicsSize.Empty;
             }

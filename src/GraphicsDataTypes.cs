@@ -251,7 +251,8 @@ namespace GraphicsEngine
         /// </summary>
         public void UpdateValue(string szName, string value)
         {
-            szName = (Name + "." + szName);
+            if (!String.IsNullOrEmpty(Name))
+                szName = (Name + "." + szName);
 
             lock (m_DataItems)
             {

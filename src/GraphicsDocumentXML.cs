@@ -119,6 +119,8 @@ namespace GraphicsEngine
       xws.Indent = true;
       // Newlines inside the saved text are rewritten to the writer's newline characters.
       xws.NewLineHandling = NewLineHandling.Replace;
+      // The text is saved as UTF-8, so no declaration naming the string's UTF-16 is written.
+      xws.OmitXmlDeclaration = true;
 			
       using (XmlWriter w = XmlWriter.Create(sb, xws))
       {

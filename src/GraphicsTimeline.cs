@@ -132,8 +132,7 @@ namespace GraphicsEngine {
         }
 
         protected void OnPositionChanged() {
-            if (PositionChangedEvent != null)
-                PositionChangedEvent(this, EventArgs.Empty);
+            PositionChangedEvent?.Invoke(this, EventArgs.Empty);
         }
 
         protected void OnStateChanged() {
