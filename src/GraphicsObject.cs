@@ -47,13 +47,13 @@ namespace GraphicsEngine
 
         public GraphicsVector Location
         {
-            get { return GetPropertVector(LOCATION_PROPERTY); }
+            get { return GetPropertyVector(LOCATION_PROPERTY); }
             set { SetPropertyVector(LOCATION_PROPERTY, value); }
         }
 
         public GraphicsVector Dimensions
         {
-            get { return GetPropertVector(DIMENSIONS_PROPERTY); }
+            get { return GetPropertyVector(DIMENSIONS_PROPERTY); }
             set { SetPropertyVector(DIMENSIONS_PROPERTY, value); }
         }
 

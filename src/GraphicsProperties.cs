@@ -235,7 +235,7 @@ namespace GraphicsEngine
             GetProperty(name).Value = value;
         }
 
-        protected GraphicsVector GetPropertVector(string name)
+        protected GraphicsVector GetPropertyVector(string name)
         {
             return (GraphicsVector)GetProperty(name).Value;
         }

@@ -130,29 +130,28 @@ namespace GraphicsEngine {
 
 		[Browsable(false)]
 		public GraphicsVector Pan {
-			// GetPropertVector is the base-class name as it stands.
-			get { return GetPropertVector(PAN_PROPERTY); }
+			get { return GetPropertyVector(PAN_PROPERTY); }
 
 			set { SetPropertyVector(PAN_PROPERTY, value); }
 		}
 
 		[Browsable(false)]
 		public GraphicsVector Rotate {
-			get { return GetPropertVector(ROTATE_PROPERTY); }
+			get { return GetPropertyVector(ROTATE_PROPERTY); }
 
 			set { SetPropertyVector(ROTATE_PROPERTY, value); }
 		}
 
 		[Browsable(false)]
 		public GraphicsVector RotateOrigin {
-			get { return GetPropertVector(ROTATE_ORIGIN_PROPERTY); }
+			get { return GetPropertyVector(ROTATE_ORIGIN_PROPERTY); }
 
 			set { SetPropertyVector(ROTATE_ORIGIN_PROPERTY, value); }
 		}
 
 		[Browsable(false)]
 		public GraphicsVector Scale {
-			get { return GetPropertVector(SCALE_PROPERTY); }
+			get { return GetPropertyVector(SCALE_PROPERTY); }
 
 			set { SetPropertyVector(SCALE_PROPERTY, value); }
 		}
