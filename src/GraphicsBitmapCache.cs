@@ -172,7 +172,7 @@ namespace GraphicsEngine
             }
         }
 
-        void _RequestThread()
+        void RequestThread()
         {
             try
             {
@@ -487,7 +487,7 @@ namespace GraphicsEngine
             m_Device = d;
 
             m_RequestReady = new AutoResetEvent(false);
-            m_Thread = new Thread(_RequestThread);
+            m_Thread = new Thread(RequestThread);
             m_Thread.IsBackground = true;
             m_Thread.Start();
         }

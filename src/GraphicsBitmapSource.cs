@@ -192,14 +192,14 @@ namespace GraphicsEngine
                 string szSource = this.Source;
                 if (!string.IsNullOrEmpty(szSource))
                 {
-                    this.m_Composition.Device.BitmapCache.RequestResource(szSource, _BitmapCallback);
+                    this.m_Composition.Device.BitmapCache.RequestResource(szSource, BitmapCallback);
                 }
             }
             
             return null;
         }
 
-        private void _BitmapCallback(string source, GraphicsBitmapResource[] bitmaps)
+        private void BitmapCallback(string source, GraphicsBitmapResource[] bitmaps)
         {
             // Is this callback still relevant?
             if (source == this.Source)

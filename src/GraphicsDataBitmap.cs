@@ -66,10 +66,10 @@ namespace GraphicsEngine
 
         private GraphicsBitmapSource GetSource()
         {
-            object static_value = m_Property.StaticValue;
-            if (static_value != null && static_value is GraphicsBitmapSource)
+            object staticValue = m_Property.StaticValue;
+            if (staticValue != null && staticValue is GraphicsBitmapSource)
             {
-                return ((GraphicsBitmapSource)(static_value));
+                return ((GraphicsBitmapSource)(staticValue));
             }
             return null;
         }

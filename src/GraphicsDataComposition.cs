@@ -82,10 +82,10 @@ namespace GraphicsEngine
             {
                 if (obj is LayerObject)
                 {
-                    GraphicsObject[] objs2 = ((LayerObject)(obj)).Composition.Objects;
-                    for (int i = 0; i <= objs2.Length - 1; i++)
+                    GraphicsObject[] layerObjects = ((LayerObject)(obj)).Composition.Objects;
+                    for (int i = 0; i <= layerObjects.Length - 1; i++)
                     {
-                        IGraphicsData data = objs2[i].GetData();
+                        IGraphicsData data = layerObjects[i].GetData();
                         if (data != null)
                         {
                             dataList.Add(data);
@@ -154,10 +154,10 @@ namespace GraphicsEngine
                 return;
             }
 
-            PendingUpdate m_PendingUpdate2 = m_PendingUpdate;
+            PendingUpdate pending = m_PendingUpdate;
             while (true)
             {
-                PendingUpdateState ps = m_PendingUpdate2.State;
+                PendingUpdateState ps = pending.State;
                 switch (ps)
                 {
                     case PendingUpdateState.Begin:
@@ -167,7 +167,7 @@ namespace GraphicsEngine
                         List<string> fieldsChanged = new List<string>();
                         // One waiting object stops the scan, so Fields may be incomplete, but
                         // Begin is re-run on the next pass.
-                        foreach (IGraphicsData data in m_PendingUpdate2.Data)
+                        foreach (IGraphicsData data in pending.Data)
                         {
                             if (data.Waiting)
                             {
@@ -182,17 +182,17 @@ namespace GraphicsEngine
                         }
 
                         // Get all the fields which have changed
-                        m_PendingUpdate2.Fields = fieldsChanged.ToArray();
+                        pending.Fields = fieldsChanged.ToArray();
                         if (!waiting)
                         {
                             if (!haschanges)
                             {
                                 // Nothing has changed
-                                m_PendingUpdate2.State = PendingUpdateState.Completed;
+                                pending.State = PendingUpdateState.Completed;
                             }
                             else
                             {
-                                m_PendingUpdate2.State = PendingUpdateState.InTransition;
+                                pending.State = PendingUpdateState.InTransition;
                             }
                             continue;
                         }
@@ -214,38 +214,38 @@ namespace GraphicsEngine
                             {
                                 if (m_Composition.TimelineType == GraphicsEventType.DataChangeIn)
                                 {
-                                    m_PendingUpdate2.InTimeline = m_Composition.Timeline;
-                                    m_PendingUpdate2.State = PendingUpdateState.InTransitionWait;
+                                    pending.InTimeline = m_Composition.Timeline;
+                                    pending.State = PendingUpdateState.InTransitionWait;
                                 }
                                 else
                                 {
-                                    m_PendingUpdate2.State = PendingUpdateState.OutTransition;
+                                    pending.State = PendingUpdateState.OutTransition;
                                 }
                             }
                             else
                             {
-                                if (m_Composition.HasAnimations(GraphicsEventType.DataChangeIn, m_PendingUpdate2.Fields))
+                                if (m_Composition.HasAnimations(GraphicsEventType.DataChangeIn, pending.Fields))
                                 {
-                                    m_PendingUpdate2.InTimeline = m_Composition.BeginStoryboard(GraphicsEventType.DataChangeIn, m_PendingUpdate2.Fields);
-                                    m_PendingUpdate2.State = PendingUpdateState.InTransitionWait;
+                                    pending.InTimeline = m_Composition.BeginStoryboard(GraphicsEventType.DataChangeIn, pending.Fields);
+                                    pending.State = PendingUpdateState.InTransitionWait;
                                 }
                                 else
                                 {
-                                    m_PendingUpdate2.State = PendingUpdateState.OutTransition;
+                                    pending.State = PendingUpdateState.OutTransition;
                                 }
                             }
                         }
                         else
                         {
                             // Jump directly to the out transition
-                            m_PendingUpdate2.State = PendingUpdateState.OutTransition;
+                            pending.State = PendingUpdateState.OutTransition;
                         }
                         // With the clock stopped, no animation can run, so values are applied at
                         // once.
                         continue;
 
                     case PendingUpdateState.InTransitionWait:
-                        if (!m_PendingUpdate2.InTimeline.StoppedOrHolding)
+                        if (!pending.InTimeline.StoppedOrHolding)
                         {
                             // Wait for the transition to stop
                             m_Composition.AddTask(this);
@@ -254,7 +254,7 @@ namespace GraphicsEngine
                         else
                         {
                             // In transition complete
-                            m_PendingUpdate2.State = PendingUpdateState.OutTransition;
+                            pending.State = PendingUpdateState.OutTransition;
                         }
                         continue;
 
@@ -262,7 +262,7 @@ namespace GraphicsEngine
                     // the new values shown.
                     case PendingUpdateState.OutTransition:
                         // Complete the data updates
-                        foreach (IGraphicsData data in m_PendingUpdate2.Data)
+                        foreach (IGraphicsData data in pending.Data)
                         {
                             data.EndUpdate();
                         }
@@ -270,25 +270,25 @@ namespace GraphicsEngine
                         // The out storyboard starts once the values are applied, while the clock
                         // runs and no other timeline is running.
                         if (m_Composition.GetClock().Running && m_Composition.TimelineState != GraphicsTimelineState.Running &&
-                            m_Composition.HasAnimations(GraphicsEventType.DataChangeOut, m_PendingUpdate2.Fields))
+                            m_Composition.HasAnimations(GraphicsEventType.DataChangeOut, pending.Fields))
                         {
-                            m_PendingUpdate2.OutTimeline = m_Composition.BeginStoryboard(GraphicsEventType.DataChangeOut, m_PendingUpdate2.Fields);
+                            pending.OutTimeline = m_Composition.BeginStoryboard(GraphicsEventType.DataChangeOut, pending.Fields);
                         }
 
-                        if (m_PendingUpdate2.OutTimeline != null)
+                        if (pending.OutTimeline != null)
                         {
-                            m_PendingUpdate2.State = PendingUpdateState.OutTransitionWait;
+                            pending.State = PendingUpdateState.OutTransitionWait;
                         }
                         else
                         {
                             // No transition required, move to the next state
-                            m_PendingUpdate2.State = PendingUpdateState.Completed;
+                            pending.State = PendingUpdateState.Completed;
                         }
                         continue;
 
                     case PendingUpdateState.OutTransitionWait:
 
-                        if (!m_PendingUpdate2.OutTimeline.StoppedOrHolding)
+                        if (!pending.OutTimeline.StoppedOrHolding)
                         {
                             // Wait for the transition to stop
                             m_Composition.AddTask(this);
@@ -297,14 +297,14 @@ namespace GraphicsEngine
                         else
                         {
                             // Completed
-                            m_PendingUpdate2.State = PendingUpdateState.Completed;
+                            pending.State = PendingUpdateState.Completed;
                         }
                         continue;
 
                     // EndUpdate is called again here; the decrement clamps at zero, so a second
                     // call on a path through OutTransition does not go negative.
                     case PendingUpdateState.Completed:
-                        foreach (IGraphicsData data in m_PendingUpdate2.Data)
+                        foreach (IGraphicsData data in pending.Data)
                         {
                             data.EndUpdate();
                         }
@@ -314,7 +314,7 @@ namespace GraphicsEngine
                 }
                 // Reached only for a state the switch does not handle; forces completion so the
                 // loop cannot spin.
-                m_PendingUpdate2.State = PendingUpdateState.Completed;
+                pending.State = PendingUpdateState.Completed;
             }
         }
 

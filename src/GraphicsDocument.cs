@@ -41,10 +41,10 @@ namespace GraphicsEngine
         {
         }
 
-        public GraphicsDocument(int w, int he)
+        public GraphicsDocument(int w, int h)
         {
             m_Width = w;
-            m_Height = he;
+            m_Height = h;
         }
     }
 }

@@ -155,25 +155,25 @@ namespace GraphicsEngine {
         public GraphicsAnimation[] Find(GraphicsProperty prop, float pos) {
             List<GraphicsAnimation> res = new List<GraphicsAnimation>();
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
-                GraphicsAnimation cas = (GraphicsAnimation)m_Animations[i];
+                GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // Inclusive on both ends, so an animation whose stop equals the next one's start
                 // matches both at that position.
-                if ((object)cas.CurrentProperty == (object)prop && cas.StartPosition <= pos & cas.StopPosition >= pos)
-                    res.Add(cas);
+                if ((object)a.CurrentProperty == (object)prop && a.StartPosition <= pos & a.StopPosition >= pos)
+                    res.Add(a);
             }
             return res.ToArray();
         }
         public GraphicsAnimation GetNext(GraphicsProperty prop, float pos) {
             GraphicsAnimation ret = null;
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
-                GraphicsAnimation cas = (GraphicsAnimation)m_Animations[i];
+                GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // Strictly after pos; an animation starting exactly at pos is not "next".
-                if ((object)cas.CurrentProperty == (object)prop && cas.StartPosition > pos)
+                if ((object)a.CurrentProperty == (object)prop && a.StartPosition > pos)
                     if (ret == null) {
-                        ret = cas;
+                        ret = a;
                     } else {
-                        if (cas.StartPosition < ret.StartPosition)
-                            ret = cas;
+                        if (a.StartPosition < ret.StartPosition)
+                            ret = a;
                     }
             }
             return ret;
@@ -181,14 +181,14 @@ namespace GraphicsEngine {
         public GraphicsAnimation GetPrevious(GraphicsProperty prop, float pos) {
             GraphicsAnimation ret = null;
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
-                GraphicsAnimation cas = (GraphicsAnimation)m_Animations[i];
+                GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // Strictly before pos; the closest one is the one with the greatest stop position.
-                if ((object)cas.CurrentProperty == (object)prop && cas.StopPosition < pos)
+                if ((object)a.CurrentProperty == (object)prop && a.StopPosition < pos)
                     if (ret == null) {
-                        ret = cas;
+                        ret = a;
                     } else {
-                        if (cas.StopPosition > ret.StopPosition)
-                            ret = cas;
+                        if (a.StopPosition > ret.StopPosition)
+                            ret = a;
                     }
             }
             return ret;
@@ -196,20 +196,20 @@ namespace GraphicsEngine {
         public GraphicsAnimation[] FindAtKeyFrame(GraphicsObject obj, float pos) {
             List<GraphicsAnimation> res = new List<GraphicsAnimation>();
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
-                GraphicsAnimation cas = (GraphicsAnimation)m_Animations[i];
+                GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // Because & binds tighter than |, this reads (object match and start == pos) or
                 // stop == pos, so the stop test ignores the object.
-                if ((object)cas.CurrentObject == (object)obj && cas.StartPosition == pos | cas.StopPosition == pos)
-                    res.Add(cas);
+                if ((object)a.CurrentObject == (object)obj && a.StartPosition == pos | a.StopPosition == pos)
+                    res.Add(a);
             }
             return res.ToArray();
         }
         public GraphicsAnimation[] Find(GraphicsObject obj) {
             List<GraphicsAnimation> res = new List<GraphicsAnimation>();
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
-                GraphicsAnimation cas = (GraphicsAnimation)m_Animations[i];
-                if ((object)cas.CurrentObject == (object)obj)
-                    res.Add(cas);
+                GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
+                if ((object)a.CurrentObject == (object)obj)
+                    res.Add(a);
             }
             return res.ToArray();
         }
@@ -218,15 +218,15 @@ namespace GraphicsEngine {
             // Zero is always the first key frame, even with no animations.
             res.Add(0f);
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
-                GraphicsAnimation cas = (GraphicsAnimation)m_Animations[i];
+                GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // A null obj or null prop acts as a wildcard for that filter.
-                if ((object)obj == null || (object)cas.CurrentObject == (object)obj)
-                    if ((prop == null) || cas.Property == prop) {
+                if ((object)obj == null || (object)a.CurrentObject == (object)obj)
+                    if ((prop == null) || a.Property == prop) {
 						// Contains keeps positions unique; it compares floats exactly.
-						if (!res.Contains(cas.StartPosition))
-							res.Add(cas.StartPosition);
-						if (!res.Contains(cas.StopPosition))
-							res.Add(cas.StopPosition);
+						if (!res.Contains(a.StartPosition))
+							res.Add(a.StartPosition);
+						if (!res.Contains(a.StopPosition))
+							res.Add(a.StopPosition);
                     }
             }
             res.Sort();
@@ -236,9 +236,9 @@ namespace GraphicsEngine {
             // Starts at 0, so a property with no animations, or only negative stops, reports 0.
             float ret = 0;
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
-                GraphicsAnimation cas = (GraphicsAnimation)m_Animations[i];
-                if (cas.Property == prop && cas.StopPosition > ret) {
-                    ret = cas.StopPosition;
+                GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
+                if (a.Property == prop && a.StopPosition > ret) {
+                    ret = a.StopPosition;
                 }
             }
             return ret;
@@ -308,15 +308,15 @@ namespace GraphicsEngine {
         public void RefreshReferences() {
             var anims = Animations;
             for (int i = 0; i <= anims.Count - 1; i++) {
-                GraphicsAnimation cas = (GraphicsAnimation)anims[i];
-                cas.RefreshProperty();
+                GraphicsAnimation a = (GraphicsAnimation)anims[i];
+                a.RefreshProperty();
             }
         }
         public void RefreshObjectNames() {
             var anims = Animations;
             for (int i = 0; i <= anims.Count - 1; i++) {
-                GraphicsAnimation cas = (GraphicsAnimation)anims[i];
-                cas.RefreshObjectName();
+                GraphicsAnimation a = (GraphicsAnimation)anims[i];
+                a.RefreshObjectName();
             }
         }
         protected override void DisposeInternal() {

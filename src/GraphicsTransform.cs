@@ -175,12 +175,12 @@ namespace GraphicsEngine {
 		public override object Clone() {
 			// Owner scale and centre offset are not copied, so the clone starts at the constructor
 			// defaults for them.
-			GraphicsTransform cas = new GraphicsTransform(m_Composition);
-			cas.Pan = Pan;
-			cas.Scale = Scale;
-			cas.RotateOrigin = RotateOrigin;
-			cas.Rotate = Rotate;
-			return cas;
+			GraphicsTransform clone = new GraphicsTransform(m_Composition);
+			clone.Pan = Pan;
+			clone.Scale = Scale;
+			clone.RotateOrigin = RotateOrigin;
+			clone.Rotate = Rotate;
+			return clone;
 		}
 
 		public GraphicsTransform(GraphicsCompositionBase c) : base(c) {
