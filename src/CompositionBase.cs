@@ -112,7 +112,7 @@ namespace GraphicsEngine
             if (Operators.CompareString(p.Name, WIDTH_PROPERTY, false) == 0 | Operators.CompareString(p.Name, HEIGHT_PROPERTY, false) == 0) {
                 m_Size = new GraphicsSize(Width, Height);
 
-                m_AspectRatio = (float)((double)Width / (double)Height);
+                m_AspectRatio = (float)((double)Width / Height);
 
                 OnResize();
             }

@@ -67,7 +67,7 @@ namespace GraphicsEngine
             AddInstance(this);
 
             this.AddProperty(SOURCE_PROPERTY, "");
-            this.AddProperty(POSITION_PROPERTY, (float)0);
+            this.AddProperty(POSITION_PROPERTY, 0.0F);
             this.AddProperty(POSITION_MODE_PROPERTY, GraphicsBitmapPositionMode.Stretched);
             GetProperty(POSITION_PROPERTY).StaticOnly = true;
         }
@@ -119,7 +119,7 @@ namespace GraphicsEngine
                         nFrame = m_Frame + 1;
                         // Only Repeating wraps forward. Other stepping modes stop at the last
                         // frame, and stepping backward never wraps.
-                        if ((int)pm == (int)GraphicsBitmapPositionMode.Repeating)
+                        if (pm == GraphicsBitmapPositionMode.Repeating)
                         {
                             // Wrap around!
                             if (nFrame >= f.Length)

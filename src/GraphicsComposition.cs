@@ -115,7 +115,7 @@ namespace GraphicsEngine
             // The scale comes from height alone, so with width changes only, objects are not
             // rescaled; for example 720 to 1080 gives 1.5. The old size is read before base.Resize
             // replaces it, and a zero old height gives an infinite or NaN factor.
-            float s = (float)((double)sz.Height / (double)oldSize.Height);
+            float s = (float)((double)sz.Height / oldSize.Height);
 
             base.Resize(sz);
 
@@ -408,7 +408,7 @@ namespace GraphicsEngine
 
             // Assumes the ten generic cue values follow Generic one after another in the enum.
             for (var i = 0; i <= 9; i++) {
-                l.Add(new GraphicsEventItem((GraphicsEventType)(int)(GraphicsEventType.Generic + i), ""));
+                l.Add(new GraphicsEventItem(GraphicsEventType.Generic + i, ""));
             }
 
             l.Add(new GraphicsEventItem(GraphicsEventType.Continuous, ""));

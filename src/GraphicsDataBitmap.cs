@@ -69,7 +69,7 @@ namespace GraphicsEngine
             object staticValue = m_Property.StaticValue;
             if (staticValue != null && staticValue is GraphicsBitmapSource)
             {
-                return ((GraphicsBitmapSource)(staticValue));
+                return (GraphicsBitmapSource)staticValue;
             }
             return null;
         }

@@ -114,10 +114,9 @@ namespace GraphicsEngine
                 PendingUpdate pending = new PendingUpdate();
 
                 pending.Data = GetAllData();
-                IGraphicsData[] gg = pending.Data;
-                for (int i = 0; i <= gg.Length - 1; i++)
+                for (int i = 0; i <= pending.Data.Length - 1; i++)
                 {
-                    gg[i].BeginUpdate();
+                    pending.Data[i].BeginUpdate();
                 }
 
                 m_PendingUpdate = pending;

@@ -9,7 +9,7 @@ namespace GraphicsEngine
 
         public static float RadiansToDegrees(float radians)
         {
-            return ((float)(((double)(radians * 180F)) / Math.PI));
+            return (float)(radians * 180F / Math.PI);
         }
         public static float DegreesToRadians(float degrees)
         {

@@ -25,11 +25,10 @@ namespace GraphicsEngine
         {
             if (m_LocalSurfaces != null)
             {
-                GraphicsSurface[] localSurfaces = m_LocalSurfaces;
-                for (int i = 0; i <= localSurfaces.Length - 1; i++)
+                for (int i = 0; i < m_LocalSurfaces.Length; i++)
                 {
-                    if (localSurfaces[i] != null)
-                        localSurfaces[i].Dispose();
+                    if (m_LocalSurfaces[i] != null)
+                        m_LocalSurfaces[i].Dispose();
                 }
                 m_LocalSurfaces = null;
             }
@@ -94,7 +93,7 @@ namespace GraphicsEngine
                 m_Size = rt.Surface.Size;
                 
                 m_LocalSurfaces = new GraphicsSurface[5];
-                for (int i = 0, loopTo = m_LocalSurfaces.Length - 1; i <= loopTo; i++)
+                for (int i = 0; i < m_LocalSurfaces.Length; i++)
                 {
                     GraphicsSurfaceProperties props = default(GraphicsSurfaceProperties);
                     props.Size = m_Size;

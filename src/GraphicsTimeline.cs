@@ -158,7 +158,7 @@ namespace GraphicsEngine {
                 GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // Inclusive on both ends, so an animation whose stop equals the next one's start
                 // matches both at that position.
-                if ((object)a.CurrentProperty == (object)prop && a.StartPosition <= pos & a.StopPosition >= pos)
+                if (a.CurrentProperty == prop && a.StartPosition <= pos & a.StopPosition >= pos)
                     res.Add(a);
             }
             return res.ToArray();
@@ -168,7 +168,7 @@ namespace GraphicsEngine {
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
                 GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // Strictly after pos; an animation starting exactly at pos is not "next".
-                if ((object)a.CurrentProperty == (object)prop && a.StartPosition > pos)
+                if (a.CurrentProperty == prop && a.StartPosition > pos)
                     if (ret == null) {
                         ret = a;
                     } else {
@@ -183,7 +183,7 @@ namespace GraphicsEngine {
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
                 GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // Strictly before pos; the closest one is the one with the greatest stop position.
-                if ((object)a.CurrentProperty == (object)prop && a.StopPosition < pos)
+                if (a.CurrentProperty == prop && a.StopPosition < pos)
                     if (ret == null) {
                         ret = a;
                     } else {
@@ -199,7 +199,7 @@ namespace GraphicsEngine {
                 GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // Because & binds tighter than |, this reads (object match and start == pos) or
                 // stop == pos, so the stop test ignores the object.
-                if ((object)a.CurrentObject == (object)obj && a.StartPosition == pos | a.StopPosition == pos)
+                if (a.CurrentObject == obj && a.StartPosition == pos | a.StopPosition == pos)
                     res.Add(a);
             }
             return res.ToArray();
@@ -208,7 +208,7 @@ namespace GraphicsEngine {
             List<GraphicsAnimation> res = new List<GraphicsAnimation>();
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
                 GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
-                if ((object)a.CurrentObject == (object)obj)
+                if (a.CurrentObject == obj)
                     res.Add(a);
             }
             return res.ToArray();
@@ -220,7 +220,7 @@ namespace GraphicsEngine {
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
                 GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // A null obj or null prop acts as a wildcard for that filter.
-                if ((object)obj == null || (object)a.CurrentObject == (object)obj)
+                if (obj == null || a.CurrentObject == obj)
                     if ((prop == null) || a.Property == prop) {
 						// Contains keeps positions unique; it compares floats exactly.
 						if (!res.Contains(a.StartPosition))
@@ -273,7 +273,7 @@ namespace GraphicsEngine {
         public void Tick() {
             // Seconds to 100 ns units; 1.5 s gives 15000000. Set even when stopped, so the
             // timestamp reflects the last position.
-            m_Timestamp = (long)Math.Round(m_ClockTime * 10000000);
+            m_Timestamp = (long)Math.Round(m_ClockTime * TimeSpan.TicksPerSecond);
             if (m_State == GraphicsTimelineState.Stopped | m_State == GraphicsTimelineState.None)
                 return;
             var anims = Animations;
@@ -303,7 +303,7 @@ namespace GraphicsEngine {
             }
             OnPositionChanged();
             // Advance after rendering, so this tick rendered at the old time.
-            m_ClockTime = (float)(m_ClockTime + m_Interval);
+            m_ClockTime += m_Interval;
         }
         public void RefreshReferences() {
             var anims = Animations;

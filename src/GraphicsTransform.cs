@@ -213,9 +213,7 @@ namespace GraphicsEngine {
 			GraphicsVector p = Pan;
 			GraphicsVector s = Scale;
 			GraphicsVector r = Rotate;
-			GraphicsVector o = RotateOrigin;
-			// Rotation is printed in degrees through the wrappers; the rotate origin is read but
-			// not printed.
+			// Rotation is printed in degrees through the wrappers; the rotate origin is not printed.
 			return "{PanX=" + p.X + ",PanY=" + p.Y + ",PanZ=" + p.Z + ",ScaleX=" + s.X + ",ScaleY=" + s.Y + ",ScaleZ=" + s.Z + ",RotateX=" + RotateX + ",RotateY=" + RotateY + ",RotateZ=" + RotateZ + "}";
 		}
 	}

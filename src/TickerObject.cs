@@ -941,8 +941,7 @@ namespace GraphicsEngine
             // The objects array is read after the loop, so objects added in this tick move on the
             // same tick.
             GraphicsObject[] objects = m_CompositionRender.Objects;
-            int intLength = objects.Length;
-            if (intLength == 0) return;
+            if (objects.Length == 0) return;
 
             GraphicsTickerDirection dir = Direction;
 

@@ -22,11 +22,9 @@ namespace GraphicsEngine
         {
             sw /= 2;
             float angle = (float)Math.Atan2(r.Width / 2, r.Height);
-            float lWidth = sw;
-            lWidth = (float)(lWidth / Math.Sin(angle));
+            float lWidth = (float)(sw / Math.Sin(angle));
             double angle2 = (Math.PI / 2) - angle;
-            float lHeight = sw;
-            lHeight = (float)(lHeight / Math.Sin(angle2));
+            float lHeight = (float)(sw / Math.Sin(angle2));
 
             return new GraphicsRectangleF(lHeight, lWidth, lHeight * 2, lWidth + sw);
         }
