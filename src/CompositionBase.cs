@@ -109,7 +109,7 @@ namespace GraphicsEngine
             // Any width or height change rebuilds the size and aspect ratio. A zero height gives
             // an infinite or NaN aspect ratio, which happens in the constructor before the height
             // is set.
-            if (Operators.CompareString(p.Name, WIDTH_PROPERTY, false) == 0 | Operators.CompareString(p.Name, HEIGHT_PROPERTY, false) == 0) {
+            if (Operators.CompareString(p.Name, WIDTH_PROPERTY, false) == 0 || Operators.CompareString(p.Name, HEIGHT_PROPERTY, false) == 0) {
                 m_Size = new GraphicsSize(Width, Height);
 
                 m_AspectRatio = (float)((double)Width / Height);

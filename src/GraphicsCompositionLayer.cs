@@ -58,7 +58,7 @@ namespace GraphicsEngine
         /// </summary>
         public void UpdateRenderTarget(ref GraphicsSurface s)
         {
-            if (Width <= 0 | Height <= 0)
+            if (Width <= 0 || Height <= 0)
                 return;
 
             var objects = m_Objects;

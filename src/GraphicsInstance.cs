@@ -139,12 +139,11 @@ namespace GraphicsEngine
         }
 
         /// <summary>
-        /// A zoom of zero or less is ignored, as is an unchanged value. The non-short-circuit &amp;
-        /// still evaluates both sides.
+        /// A zoom of zero or less is ignored, as is an unchanged value.
         /// </summary>
         public void SetPanZoom(GraphicsVector z)
         {
-            if (m_PanZoom != z & z.Z > 0)
+            if (m_PanZoom != z && z.Z > 0)
             {
                 m_PanZoom = z;
                 // Overlays always span the full document from the origin. For example, a 1920x1080

@@ -63,7 +63,7 @@ namespace GraphicsEngine {
 
         public bool StoppedOrHolding {
             get {
-                if (m_State == GraphicsTimelineState.Holding | m_State == GraphicsTimelineState.Stopped)
+                if (m_State == GraphicsTimelineState.Holding || m_State == GraphicsTimelineState.Stopped)
                     return true;
                 return false;
             }
@@ -158,7 +158,7 @@ namespace GraphicsEngine {
                 GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
                 // Inclusive on both ends, so an animation whose stop equals the next one's start
                 // matches both at that position.
-                if (a.CurrentProperty == prop && a.StartPosition <= pos & a.StopPosition >= pos)
+                if (a.CurrentProperty == prop && a.StartPosition <= pos && a.StopPosition >= pos)
                     res.Add(a);
             }
             return res.ToArray();
@@ -197,9 +197,8 @@ namespace GraphicsEngine {
             List<GraphicsAnimation> res = new List<GraphicsAnimation>();
             for (int i = 0; i <= m_Animations.Count - 1; i++) {
                 GraphicsAnimation a = (GraphicsAnimation)m_Animations[i];
-                // Because & binds tighter than |, this reads (object match and start == pos) or
-                // stop == pos, so the stop test ignores the object.
-                if (a.CurrentObject == obj && a.StartPosition == pos | a.StopPosition == pos)
+                // The object must match, and the animation must start or stop at pos.
+                if (a.CurrentObject == obj && (a.StartPosition == pos || a.StopPosition == pos))
                     res.Add(a);
             }
             return res.ToArray();
@@ -274,7 +273,7 @@ namespace GraphicsEngine {
             // Seconds to 100 ns units; 1.5 s gives 15000000. Set even when stopped, so the
             // timestamp reflects the last position.
             m_Timestamp = (long)Math.Round(m_ClockTime * TimeSpan.TicksPerSecond);
-            if (m_State == GraphicsTimelineState.Stopped | m_State == GraphicsTimelineState.None)
+            if (m_State == GraphicsTimelineState.Stopped || m_State == GraphicsTimelineState.None)
                 return;
             var anims = Animations;
             var states = GraphicsTimelineState.Stopped;
@@ -284,7 +283,7 @@ namespace GraphicsEngine {
                 a.Render(this, m_ClockTime);
                 // A stop position of exactly 1000 counts as running forever, so such an animation
                 // keeps the timeline from stopping.
-                if (a.StopPosition > m_ClockTime | a.StopPosition == 1000)
+                if (a.StopPosition > m_ClockTime || a.StopPosition == 1000)
                     states = GraphicsTimelineState.Running;
                 else if (a.IsActive() && states == GraphicsTimelineState.Stopped)
                     states = GraphicsTimelineState.Holding;

@@ -44,7 +44,7 @@ namespace GraphicsEngine
 
             // Shapes with zero or negative size are not drawn, which also keeps the render surface
             // from being touched.
-            if (r.Width <= 0 | r.Height <= 0) return;
+            if (r.Width <= 0 || r.Height <= 0) return;
 
             GraphicsShape s = new GraphicsShape(m_Composition);
             GraphicsShapeProperties sprop = new GraphicsShapeProperties();
