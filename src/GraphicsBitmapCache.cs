@@ -496,7 +496,7 @@ namespace GraphicsEngine
         {
             if (m_Thread != null)
             {
-                // Clears the flag and signals the event so the thread wakes and leaves its loop
+                // Sets the exit flag and signals the event so the thread wakes and leaves its loop
                 // before Join.
                 m_Exit = true;
                 m_RequestReady.Set();

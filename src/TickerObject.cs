@@ -372,7 +372,7 @@ namespace GraphicsEngine
             AddProperty(TYPE_PROPERTY, GraphicsTickerType.Replace);
 
             // The clock is attached before m_CompositionRender exists. A tick or restart arriving
-            // before line 335 would see a null layer.
+            // before the layer is made below would see a null layer.
             m_Clock = m_Composition.GetClock();
 
             m_CompositionRender = new GraphicsCompositionLayer(c);
@@ -735,9 +735,8 @@ namespace GraphicsEngine
 
                         if (clearObjects)
                         {
-                            // The second argument appears to control whether the removed object is
-                            // kept or disposed; it is false here, where the object is discarded,
-                            // and true where it is re-queued.
+                            // The second argument keeps the removed object: false here, where the
+                            // object is disposed, and true where it is re-queued.
                             m_CompositionRender.Remove(go, false, true);
                         }
                         else
